@@ -30,7 +30,7 @@ namespace GardaLin.Launcher
         DoubleExpEvent doubleExp;
         Image announceImage;
         string announceUrl;
-        ContestInfo contest;
+        ContestInfo contest = ContestInfo.Defaults();
         Process game;
         Timer gameWatch;
         readonly Button playFull = new Button();
@@ -437,6 +437,7 @@ namespace GardaLin.Launcher
                 // The screen setting and the song are written before the client process starts.
                 SaveFullScreen();
                 PickLoginMusic();
+                if (fullScreen) StartMagpie(exe);
                 // On success gameWatch is set and further clicks are ignored; if the start throws,
                 // it stays null so the player can retry.
                 Process p = Process.Start(new ProcessStartInfo(exe, "cou_launcher")

@@ -125,10 +125,10 @@ namespace GardaLin.Launcher
                 if (s.Contains("..")) throw Reject(rel, "contains '..'");
             }
 
-            // The trailing backslash keeps "C:\Game2\x" from passing the prefix test for
+            // The trailing separator keeps "C:\Game2\x" from passing the prefix test for
             // "C:\Game".
-            string root = Path.GetFullPath(clientDir).TrimEnd('\\') + "\\";
-            string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
+            string root = Path.GetFullPath(clientDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar)));
             // The last check on the normalized result, whatever the segment rules let through.
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw Reject(rel, "outside the game folder");
             return full;
