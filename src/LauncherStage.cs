@@ -121,7 +121,7 @@ namespace GardaLin.Launcher
                     string left = v.Done ? "Goal reached, the reward is yours!"
                                 : v.DaysLeft >= 0 ? v.DaysLeft + (v.DaysLeft == 1 ? " day left" : " days left") : "";
                     g.DrawString(left, text, fore, VoteBox.X + 8, VoteBox.Y + 42);
-                    g.DrawString("Reward: " + VoteProgress.Cps(v.Reward) + " CPs (" + VoteProgress.Cps(v.Total) + " CPs in all)",
+                    g.DrawString("Reward " + VoteProgress.Cps(v.Reward) + " CPs (" + VoteProgress.Cps(v.Total) + " in all)",
                                  text, fore, VoteBox.X + 8, VoteBox.Y + 60);
                     g.DrawString("Vote now »", text, gold, VoteBox.X + 8, VoteBox.Y + 80);
                 }
