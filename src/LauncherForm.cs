@@ -15,9 +15,9 @@ namespace GardaLin.Launcher
     // BeginInvoke and never touches a control.
     sealed class LauncherForm : Form
     {
-        static readonly Color Back = Color.FromArgb(24, 20, 16);
-        static readonly Color Gold = Color.FromArgb(230, 190, 100);
-        static readonly Color Fore = Color.FromArgb(225, 220, 210);
+        internal static readonly Color Back = Color.FromArgb(24, 20, 16);
+        internal static readonly Color Gold = Color.FromArgb(230, 190, 100);
+        internal static readonly Color Fore = Color.FromArgb(225, 220, 210);
 
         readonly Label status = new Label();
         readonly ProgressBar bar = new ProgressBar();

@@ -10,9 +10,8 @@ namespace GardaLin.Launcher
     // Everything is laid out in the form's 600 x 548 units and scaled to the control's size.
     sealed class LauncherStage : Control
     {
-        static readonly Color Back = Color.FromArgb(24, 20, 16);
-        static readonly Color Gold = Color.FromArgb(230, 190, 100);
-        static readonly Color Fore = Color.FromArgb(225, 220, 210);
+        // The form's palette, so the stage and the window around it match.
+        static readonly Color Back = LauncherForm.Back, Gold = LauncherForm.Gold, Fore = LauncherForm.Fore;
         static readonly Color Panel = Color.FromArgb(40, 33, 25);
         static readonly Color Dim = Color.FromArgb(110, 100, 90);
 
@@ -172,7 +171,7 @@ namespace GardaLin.Launcher
                 {
                     // Marquee: a block that sweeps across once every two seconds.
                     int w = BarBox.Width / 4;
-                    int x = (int)(Environment.TickCount / 2000.0 % 1 * (BarBox.Width + w)) - w;
+                    int x = (int)((Environment.TickCount & int.MaxValue) / 2000.0 % 1 * (BarBox.Width + w)) - w;
                     Rectangle r = Rectangle.Intersect(BarBox, new Rectangle(BarBox.X + x, BarBox.Y, w, BarBox.Height));
                     if (r.Width > 0) g.FillRectangle(gold, r);
                 }
