@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text;
 using System.Web.Script.Serialization;
 
@@ -21,11 +20,9 @@ namespace GardaLin.Launcher
                 // Escaped as VoteProgress escapes it, so the account can't change the query.
                 var json = Encoding.UTF8.GetString(Updater.Download(StreakUrl + Uri.EscapeDataString(account), 16 * 1024, 6000));
                 var d = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
-                object v;
-                // Strings and booleans are not counts, even when they would convert.
-                if (d == null || !d.TryGetValue("days", out v) || v == null || v is string || v is bool) return null;
-                int days = Convert.ToInt32(v, CultureInfo.InvariantCulture);
-                return days < 0 ? null : new LoginStreak { Days = days };
+                // A missing or non-numeric count reads as -1, and like a negative one it is no streak.
+                long days = d == null ? -1 : VoteProgress.Num(d, "days", -1);
+                return days < 0 || days > int.MaxValue ? null : new LoginStreak { Days = (int)days };
             }
             catch { return null; }
         }

@@ -81,7 +81,7 @@ namespace GardaLin.Launcher
         /// Strings and booleans give the default rather than being converted. An overflowing number
         /// also gives the default.
         /// </summary>
-        private static long Num(Dictionary<string, object> d, string key, long def)
+        internal static long Num(Dictionary<string, object> d, string key, long def)
         {
             object v;
             if (!d.TryGetValue(key, out v) || v == null || v is string || v is bool) return def;
