@@ -39,7 +39,7 @@ namespace GardaLin.Launcher
                 // non-boolean value or false all give null.
                 if (d == null || !d.ContainsKey("ok") || !(d["ok"] is bool) || !(bool)d["ok"]) return null;
                 var o = new ContestInfo();
-                if (d.ContainsKey("phase")) o.Phase = Convert.ToString(d["phase"], CultureInfo.InvariantCulture) ?? "open";
+                if (d.ContainsKey("phase") && d["phase"] != null) o.Phase = Convert.ToString(d["phase"], CultureInfo.InvariantCulture) ?? "open";
                 DateTime dt;
                 // AssumeUniversal reads a time with no offset as UTC, and AdjustToUniversal
                 // converts one with an offset, so EndUtc and StartUtc stay UTC. An unparseable
@@ -61,10 +61,10 @@ namespace GardaLin.Launcher
                     o.Contestants = Convert.ToInt64(d["contestants"], CultureInfo.InvariantCulture);
                 if (d.ContainsKey("minContestants") && d["minContestants"] != null)
                     o.MinContestants = Convert.ToInt64(d["minContestants"], CultureInfo.InvariantCulture);
-                // Winner is set only when "winner" is an object with a "name" key. Otherwise it
+                // Winner is set only when "winner" is an object with a non-null "name". Otherwise it
                 // stays null.
                 Dictionary<string, object> wobj = d.ContainsKey("winner") ? (d["winner"] as Dictionary<string, object>) : null;
-                if (wobj != null && wobj.ContainsKey("name")) o.Winner = Convert.ToString(wobj["name"], CultureInfo.InvariantCulture);
+                if (wobj != null && wobj.ContainsKey("name") && wobj["name"] != null) o.Winner = Convert.ToString(wobj["name"], CultureInfo.InvariantCulture);
                 return o;
             }
             catch { return null; }

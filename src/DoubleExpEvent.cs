@@ -30,8 +30,8 @@ namespace GardaLin.Launcher
                 if (d.ContainsKey("doubleExpEnd") && DateTime.TryParse(Convert.ToString(d["doubleExpEnd"], CultureInfo.InvariantCulture),
                         CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out dt))
                     e.EndUtc = dt;
-                if (d.ContainsKey("announceImage")) e.AnnounceImage = Convert.ToString(d["announceImage"], CultureInfo.InvariantCulture);
-                if (d.ContainsKey("announceUrl")) e.AnnounceUrl = Convert.ToString(d["announceUrl"], CultureInfo.InvariantCulture);
+                if (d.ContainsKey("announceImage") && d["announceImage"] != null) e.AnnounceImage = Convert.ToString(d["announceImage"], CultureInfo.InvariantCulture);
+                if (d.ContainsKey("announceUrl") && d["announceUrl"] != null) e.AnnounceUrl = Convert.ToString(d["announceUrl"], CultureInfo.InvariantCulture);
                 return e;
             }
             catch { return null; }

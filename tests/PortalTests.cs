@@ -57,9 +57,16 @@ namespace GardaLin.Launcher.Tests
 
             Stand.Answer("api/contest", "{\"ok\": \"yes\"}");
             Assert.Null(ContestInfo.Fetch());
+            // A JSON null keeps the default.
+            Stand.Answer("api/contest", "{\"ok\": true, \"phase\": null, \"winner\": {\"name\": null}}");
+            ContestInfo c = ContestInfo.Fetch();
+            Assert.Equal("open", c.Phase);
+            Assert.Null(c.Winner);
 
             Stand.Answer("api/events", "[1, 2]");
             Assert.Null(DoubleExpEvent.Fetch());
+            Stand.Answer("api/events", "{\"announceUrl\": null}");
+            Assert.Null(DoubleExpEvent.Fetch().AnnounceUrl);
             Stand.Answer("api/events", "{\"doubleExpEnd\": \"2020-01-01T00:00:00Z\"}");
             Assert.Null(DoubleExpEvent.Fetch().Notice);
         }
