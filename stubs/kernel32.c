@@ -76,26 +76,31 @@ static int find(const char *buf, const char *section, const char *key, char *val
     return 0;
 }
 
+/* The trimmed value of key in section of file; 0 when the file can't be read or has no such key. */
+static int lookup(const char *section, const char *key, char *val, size_t n, const char *file)
+{
+    size_t len;
+    char *buf = slurp(file, &len);
+    int found = buf && find(buf, section, key, val, n, NULL, NULL, NULL);
+    free(buf);
+    return found;
+}
+
 unsigned GetPrivateProfileStringA(const char *section, const char *key, const char *def,
                                   char *out, unsigned size, const char *file)
 {
-    size_t len;
-    char *buf = slurp(file, &len), val[1024];
-    if (size == 0) { free(buf); return 0; }
-    if (!buf || !find(buf, section, key, val, sizeof val, NULL, NULL, NULL))
+    char val[1024];
+    if (size == 0) return 0;
+    if (!lookup(section, key, val, sizeof val, file))
         snprintf(val, sizeof val, "%s", def ? def : "");
-    free(buf);
     snprintf(out, size, "%s", val);   /* cut to the buffer, as Windows does */
     return strlen(out);
 }
 
 unsigned GetPrivateProfileIntA(const char *section, const char *key, int def, const char *file)
 {
-    size_t len;
-    char *buf = slurp(file, &len), val[1024];
-    int found = buf && find(buf, section, key, val, sizeof val, NULL, NULL, NULL);
-    free(buf);
-    return found ? (unsigned)strtol(val, NULL, 10) : (unsigned)def;
+    char val[1024];
+    return lookup(section, key, val, sizeof val, file) ? (unsigned)strtol(val, NULL, 10) : (unsigned)def;
 }
 
 int WritePrivateProfileStringA(const char *section, const char *key, const char *value, const char *file)
