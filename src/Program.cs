@@ -19,13 +19,13 @@ namespace GardaLin.Launcher
             System.Net.ServicePointManager.SecurityProtocol = proto;
 
             string url = DefaultUpdateUrl;
-            bool fromMyself = false;
+            bool restarted = false;
             for (int i = 0; i < args.Length; i++)
             {
                 // "--update-url" as the last argument, with no value after it, is ignored. When it
                 // is given twice, the later one wins.
                 if (args[i] == "--update-url" && i + 1 < args.Length) url = args[++i];
-                else if (args[i] == "--updated") fromMyself = true; // set by our own relaunch after a self-update
+                else if (args[i] == "--updated") restarted = true; // set by our own relaunch after a self-update
             }
 
             // For visual checks without a network or a game folder; never used by a running launcher.
@@ -43,7 +43,7 @@ namespace GardaLin.Launcher
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new LauncherForm(Path.GetDirectoryName(self), self, url, fromMyself, args));
+            Application.Run(new LauncherForm(Path.GetDirectoryName(self), self, url, restarted, args));
         }
 
         // CreateControl gives the stage a real handle for DrawToBitmap; it is never shown.
