@@ -169,9 +169,9 @@ namespace GardaLin.Launcher
                     return UpdateResult.Of(UpdateOutcome.UpToDate);
                 }
 
-                // before counts bytes credited to the bar across all workers; total is the sum of
+                // credited holds the bytes shown on the bar across all workers; total is the sum of
                 // listed sizes.
-                long total = 0, before = 0;
+                long total = 0, credited = 0;
                 foreach (var f in todo) total += f.Size;
                 int okCount = 0, started = 0, finished = 0;
                 var failed = new List<string>();
@@ -183,7 +183,7 @@ namespace GardaLin.Launcher
                     // At most about one UI update per 100 ms unless forced.
                     if (!force && now - Interlocked.Read(ref lastUi) < 100) return;
                     Interlocked.Exchange(ref lastUi, now);
-                    Progress(label, (int)(100 * Interlocked.Read(ref before) / Math.Max(1L, total)));
+                    Progress(label, (int)(100 * Interlocked.Read(ref credited) / Math.Max(1L, total)));
                 };
 
                 Action worker = () =>
@@ -195,16 +195,16 @@ namespace GardaLin.Launcher
                         // twice.
                         lock (gate) { if (started >= todo.Count) break; mine = started++; }
                         ManifestFile f = todo[mine];
-                        // counted is this file's share already added to before. The finally tops
-                        // it up to f.Size, so a failed file still fills its part and before ends
+                        // counted is this file's share already added to credited. The finally tops
+                        // it up to f.Size, so a failed file still fills its part and credited ends
                         // equal to total.
                         long counted = 0;
                         Action<long> onBytes = done =>
                         {
                             // onBytes receives a running total for the file. Only the difference
-                            // is added, so before stays the sum over all files.
+                            // is added, so credited stays the sum over all files.
                             long delta = done - counted; counted = done;
-                            Interlocked.Add(ref before, delta);
+                            Interlocked.Add(ref credited, delta);
                             report("Downloading " + (Volatile.Read(ref finished) + 1) + " of " + todo.Count + ": " + f.Path + " (" + FormatSize(f.Size) + ")", false);
                         };
                         try
@@ -222,7 +222,7 @@ namespace GardaLin.Launcher
                                 {
                                     // Takes back what the failed attempt added, so a retried file
                                     // is not counted twice.
-                                    Interlocked.Add(ref before, -counted); counted = 0;
+                                    Interlocked.Add(ref credited, -counted); counted = 0;
                                     report("Downloading " + f.Path + " - retrying", true);
                                     // Waits 2 s after the first failure and 4 s after the second.
                                     Thread.Sleep(2000 * attempt);
@@ -241,7 +241,7 @@ namespace GardaLin.Launcher
                             lock (gate) failed.Add(f.Path);
                             try { File.Delete(SafePath.Resolve(clientDir, f.Path) + TempSuffix); } catch { }
                         }
-                        finally { Interlocked.Add(ref before, f.Size - counted); Interlocked.Increment(ref finished); }
+                        finally { Interlocked.Add(ref credited, f.Size - counted); Interlocked.Increment(ref finished); }
                     }
                 };
 
