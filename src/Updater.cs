@@ -411,7 +411,7 @@ namespace GardaLin.Launcher
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
         static extern bool CloseHandle(IntPtr h);
         [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
-        static extern bool QueryFullProcessImageName(IntPtr h, int flags, System.Text.StringBuilder name, ref int size);
+        static extern bool QueryFullProcessImageName(IntPtr h, int flags, StringBuilder name, ref int size);
 
         /// <summary>
         /// Matches by process name, then by full image path, so a game started from another folder
@@ -442,7 +442,7 @@ namespace GardaLin.Launcher
             {
                 // 1024 characters. On success size holds the written length without the
                 // terminator; a longer path fails and the process counts as running.
-                var sb = new System.Text.StringBuilder(1024);
+                var sb = new StringBuilder(1024);
                 int size = sb.Capacity;
                 return QueryFullProcessImageName(h, 0, sb, ref size) ? sb.ToString(0, size) : null;
             }
