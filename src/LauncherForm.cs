@@ -202,7 +202,7 @@ namespace GardaLin.Launcher
             else
             {
                 Updater updater = new Updater(clientDir, updateUrl, selfExe,
-                                              !restarted /*don't recurse on patch.zip*/);
+                                              !restarted /*a relaunched copy doesn't replace itself again*/);
                 updater.Progress = (text, pct) =>
                 {
                     try
@@ -266,8 +266,7 @@ namespace GardaLin.Launcher
             // website's.
             if (ev != null && ev.AnnounceImage != null && announceImage == null)
             {
-                string img = ev.AnnounceImage;
-                Image fetched = await System.Threading.Tasks.Task.Run(() => DownloadImage(img));
+                Image fetched = await System.Threading.Tasks.Task.Run(() => DownloadImage(ev.AnnounceImage));
                 if (!IsDisposed && fetched != null)
                 {
                     announceImage = fetched;
@@ -532,7 +531,7 @@ namespace GardaLin.Launcher
             }
         }
 
-        bool StartMagpie(string game)
+        bool StartMagpie(string gameExe)
         {
             string dir = Path.Combine(clientDir, "Magpie");
             string exe = Path.Combine(dir, "Magpie.exe");
@@ -549,7 +548,7 @@ namespace GardaLin.Launcher
                     // Serialize returns a quoted, escaped string, so it replaces the placeholder
                     // together with its quotes. For example, C:\G\Conquer.exe becomes
                     // "C:\\G\\Conquer.exe".
-                    string gp = new JavaScriptSerializer().Serialize(Path.GetFullPath(game));
+                    string gp = new JavaScriptSerializer().Serialize(Path.GetFullPath(gameExe));
                     cfg = cfg.Replace("\"__GAME_PATH__\"", gp);
                     // UTF-8 is written without a byte-order mark.
                     File.WriteAllText(Path.Combine(dir, @"config\config.json"), cfg,
